@@ -45,15 +45,15 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus
 
             do
             {
-                // EndIndex grows by page_size - 1 each pass: 49, 98, 147 for the default of 50.
-                // StartIndex stays at 0.
-                range.EndIndex += (page_size - 1);
+                // The range is inclusive: 0-49, 50-99, 100-149 for the default of 50.
+                range.EndIndex = range.StartIndex + page_size - 1;
                 List<TypeDefinition> response = await api_client.TypeDefinitions(options, range).ConfigureAwait(false);
                 items.AddRange(response);
                 if (response.Count != page_size)
                 {
                     break;
                 }
+                range.StartIndex += page_size;
             } while (true);
 
             return items;
@@ -74,7 +74,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus
 
             do
             {
-                range.EndIndex += (page_size - 1);
+                range.EndIndex = range.StartIndex + page_size - 1;
                 List<TypeDefinition> response = await api_client.TypeDefinitions(options, range).ConfigureAwait(false);
 
                 foreach (TypeDefinition type in response)
@@ -91,6 +91,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus
                 {
                     break;
                 }
+                range.StartIndex += page_size;
             } while (true);
 
             return null;

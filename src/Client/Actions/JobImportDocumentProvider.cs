@@ -1,4 +1,3 @@
-using PriraTor.Connectors.ObjectiveWebTalkPlus.Get;
 using PriraTor.Connectors.ObjectiveWebTalkPlus.Import;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;

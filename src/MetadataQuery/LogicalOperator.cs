@@ -1,0 +1,8 @@
+namespace PriraTor.Connectors.ObjectiveWebTalkPlus.MetadataQuery
+{
+    public enum LogicalOperator
+    {
+        And,
+        Or
+    }
+}
