@@ -103,17 +103,19 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
             var context = new Context();
             var connector = new Connector();
             var settings = Host.ConnectionSettings(connector, context, _server.Url, "", "");
+            EcmHttpClient first, second;
             int prompts = 0;
-            Host.OnDialog(form =>
+            using (Host.OnDialog(form =>
             {
                 prompts++;
                 form.Controls["UserNameTextBox"].Text = "alice";
                 form.Controls["PasswordTextBox"].Text = "secret";
                 ((Button)form.Controls["OkButton"]).PerformClick();
-            });
-
-            connector.CreateApiClient(context, settings, out EcmHttpClient first, out string _);
-            Assert.Equal(ActionResult.Success, connector.CreateApiClient(context, settings, out EcmHttpClient second, out string _));
+            }))
+            {
+                connector.CreateApiClient(context, settings, out first, out string _);
+                Assert.Equal(ActionResult.Success, connector.CreateApiClient(context, settings, out second, out string _));
+            }
 
             Assert.Equal(1, prompts);
             Assert.Equal("Document", RootTypeName(first));

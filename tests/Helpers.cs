@@ -102,20 +102,31 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
         }
 
         /// <summary>
-        /// Runs act on the next dialog that opens, on the dialog's own thread, once it is shown.
+        /// Runs act on each dialog that opens, on the dialog's own thread, once it is shown, until
+        /// the result is disposed.
         /// </summary>
-        public static void OnDialog(Action<Form> act)
+        public static IDisposable OnDialog(Action<Form> act)
         {
-            EventHandler handler = null;
-            handler = (sender, e) =>
+            Form last = null;
+            EventHandler handler = (sender, e) =>
             {
                 Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
-                if (form == null)
+                if (form == null || form == last)
                     return;
-                Application.Idle -= handler;
+                last = form;
                 act(form);
             };
             Application.Idle += handler;
+            return new Subscription(() => Application.Idle -= handler);
+        }
+
+        private sealed class Subscription : IDisposable
+        {
+            private readonly Action _dispose;
+
+            public Subscription(Action dispose) => _dispose = dispose;
+
+            public void Dispose() => _dispose();
         }
     }
 }

@@ -34,15 +34,17 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
             var action_settings = new Settings();
             var references = new DocumentReferences();
             string folder = Host.TargetFolder();
-            Host.OnDialog(form =>
+            string path;
+            using (Host.OnDialog(form =>
             {
                 form.Controls["SearchTextBox"].Text = "supply";
                 ((Button)form.Controls["SearchButton"]).PerformClick();
                 ((ListView)form.Controls["ResultsListView"]).Items[0].Selected = true;
                 ((Button)form.Controls["OkButton"]).PerformClick();
-            });
-
-            Assert.Equal(ActionResult.Success, Import(context, folder, action_settings, references, out string path));
+            }))
+            {
+                Assert.Equal(ActionResult.Success, Import(context, folder, action_settings, references, out path));
+            }
 
             Assert.Equal(Path.Combine(folder, "1001_5001.txt"), path);
             Assert.StartsWith("This supply contract", File.ReadAllText(path));
@@ -60,9 +62,10 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
         public void CancelledSearchWritesNothing()
         {
             string folder = Host.TargetFolder();
-            Host.OnDialog(form => ((Button)form.Controls["CancelButton"]).PerformClick());
-
-            Assert.Equal(ActionResult.Cancelled, Import(new Context(), folder, new Settings(), new DocumentReferences(), out string _));
+            using (Host.OnDialog(form => ((Button)form.Controls["CancelButton"]).PerformClick()))
+            {
+                Assert.Equal(ActionResult.Cancelled, Import(new Context(), folder, new Settings(), new DocumentReferences(), out string _));
+            }
             Assert.Empty(Directory.GetFiles(folder));
         }
     }
