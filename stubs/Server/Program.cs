@@ -60,7 +60,8 @@ JsonArray CatalogueValues(JsonNode document) => new JsonArray(document["values"]
 JsonObject DocumentView(JsonNode document)
 {
     var version = document["version"].DeepClone().AsObject();
-    version["fileSize"] = File.Exists(ContentPath(document)) ? new FileInfo(ContentPath(document)).Length : 0;
+    var content = new FileInfo(ContentPath(document));
+    version["fileSize"] = content.Exists ? content.Length : 0;
     return new JsonObject { ["id"] = document["id"]?.DeepClone(), ["name"] = document["name"]?.DeepClone(), ["latestOpenableVersion"] = version, ["fields"] = CatalogueValues(document) };
 }
 

@@ -65,9 +65,10 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Client.Actions
 
 				var update_on_success = CatalogueFieldsHelper.SplitCatalogueFields(context, import_documents_settings[UPDATE_CATALOGUE_FIELDS_ON_SUCCESS].Value);
 				var update_on_error = CatalogueFieldsHelper.SplitCatalogueFields(context, import_documents_settings[UPDATE_CATALOGUE_FIELDS_ON_ERROR].Value);
-				foreach (var split in new[] { update_on_success, update_on_error }.Where(s => !s.Success))
+				var failed_split = new[] { update_on_success, update_on_error }.FirstOrDefault(s => !s.Success);
+				if (failed_split != null)
 				{
-					context.LogUserErrorMessage(split.ErrorMessage);
+					context.LogUserErrorMessage(failed_split.ErrorMessage);
 					return ActionResult.Error;
 				}
 
