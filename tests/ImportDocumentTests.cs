@@ -1,10 +1,12 @@
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using PriraTor.Connectors.ObjectiveWebTalkPlus.Client;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;
 using PriraTor.Connectors.Sdk.Host;
+using PriraTor.ObjectiveEcmApi;
 using Xunit;
 
 namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
@@ -37,6 +39,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
             string path;
             using (Host.OnDialog(form =>
             {
+                Assert.Equal(new[] { "Contract", "Invoice" }, ((ComboBox)form.Controls["TypeComboBox"]).Items.Cast<TypeDefinition>().Select(t => t.Name));
                 form.Controls["SearchTextBox"].Text = "supply";
                 ((Button)form.Controls["SearchButton"]).PerformClick();
                 ((ListView)form.Controls["ResultsListView"]).Items[0].Selected = true;

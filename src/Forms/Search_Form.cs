@@ -46,9 +46,10 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Forms
 		}
 
 		/// <summary>
-		/// The type list holds the base type first, then the types derived from it that are not
-		/// excluded. The position is restored from position_setting ("X,Y") and written back when
-		/// the dialog closes.
+		/// The type list holds the base type, where the type tree starts, and the types derived from
+		/// it, less every type named in types_to_exclude, the base type included; the first one
+		/// left is selected. The position is restored from position_setting ("X,Y") and written
+		/// back when the dialog closes.
 		/// </summary>
 		public DialogResult ShowDialog(IContext context, ISetting position_setting, IEnumerable<string> types_to_exclude, string base_type_name, EcmHttpClient api_client, bool multi_select, out IEnumerable<INamedObject> selected_objects)
 		{
@@ -62,7 +63,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Forms
 				types.AddRange(all_types.Where(t => t.ParentId == types[i].Id));
 			}
 
-			_typeComboBox.Items.AddRange(types.Where((t, i) => i == 0 || !types_to_exclude.Contains(t.Name)).ToArray());
+			_typeComboBox.Items.AddRange(types.Where(t => !types_to_exclude.Contains(t.Name)).ToArray());
 			_typeComboBox.SelectedIndex = 0;
 
 			string[] position = (position_setting.Value ?? "").Split(',');
