@@ -106,6 +106,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
 
             Assert.Equal(4, types.Select(t => t.Id).Distinct().Count());
             Assert.Equal(4, types.Count);
+            Assert.Equal("Folder", (await TypeDefinitions.FindObjectTypeDefinition(Host.Client(_server, new Context()), t => t.InternalName == "folder", new ListTypeDefinitionsOptions { Category = new[] { "OBJECT" } }, 2)).Name);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using PriraTor.Connectors.ObjectiveWebTalkPlus.Import;
 using PriraTor.Connectors.Sdk.Host;
 using Xunit;
@@ -13,7 +14,16 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
 
             variable.ApplyModifier(new Context(), ModifierTypes.AfterSearch);
             Assert.Equal("2026-02-02", variable.Value);
-            variable.ApplyModifier(new Context(), ModifierTypes.BeforeSearch);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                variable.ApplyModifier(new Context(), ModifierTypes.BeforeSearch);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal("2026-02-01", variable.Value);
         }
 

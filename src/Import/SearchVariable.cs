@@ -142,7 +142,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Import
 
                 // The value is written back in the same format so the next parse and the query
                 // text read it the same way.
-                Value = date_time.ToString(date_format);
+                Value = date_time.ToString(date_format, CultureInfo.InvariantCulture);
                 context.LogDebugMessage(LogLevel.Debug, "Variable '" + Name + "' = '" + Value + "'");
             }
         }
