@@ -102,11 +102,13 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.Tests
         [Fact]
         public async Task TypeDefinitionsArePagedWithoutRepeats()
         {
-            var types = await TypeDefinitions.GetObjectTypeDefinitions(Host.Client(_server, new Context()), new ListTypeDefinitionsOptions { Category = new[] { "OBJECT" } }, 2);
+            var client = Host.Client(_server, new Context());
+            var options = new ListTypeDefinitionsOptions { Category = new[] { "OBJECT" } };
+            var types = await TypeDefinitions.GetObjectTypeDefinitions(client, options, 2);
 
             Assert.Equal(4, types.Select(t => t.Id).Distinct().Count());
             Assert.Equal(4, types.Count);
-            Assert.Equal("Folder", (await TypeDefinitions.FindObjectTypeDefinition(Host.Client(_server, new Context()), t => t.InternalName == "folder", new ListTypeDefinitionsOptions { Category = new[] { "OBJECT" } }, 2)).Name);
+            Assert.Equal("Folder", (await TypeDefinitions.FindObjectTypeDefinition(client, t => t.InternalName == "folder", options, 2)).Name);
         }
     }
 }
