@@ -122,11 +122,11 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.MetadataQuery
             return search_field;
         }
 
-        private async Task<OperatorDefinition> GetSearchOperatorByName(string field_id, string operator_name)
+        private async Task<OperatorDefinition> GetSearchOperatorByName(string field_type_id, string operator_name)
         {
             var operator_options = new ListSearchOperatorsOptions
             {
-                TypeId = field_id
+                TypeId = field_type_id
             };
 
             var search_operators = await _apiClient.ListSearchOperators(operator_options)
