@@ -35,7 +35,7 @@ namespace PriraTor.Connectors.ObjectiveWebTalkPlus.MetadataQuery
                     case '\n':
                     case ' ':
                         // skip whitespace and read the next character to begin next iteration correctly
-                        _reader.Read(out char ch);
+                        _reader.Read(out char _);
                         break;
 
                     case '(':
